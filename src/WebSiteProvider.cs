@@ -243,14 +243,12 @@ namespace SearchWeb
             try
             {
                 WebRequest req = WebRequest.Create(m_Url);
-                WebResponse resp = req.GetResponse();
                 // The response is always decoded as UTF-8, whatever charset the page declares.
-                StreamReader sr = new StreamReader(resp.GetResponseStream(), Encoding.UTF8);
-                strHTMLSource = sr.ReadToEnd();
-
-                //Close resource
-                resp.Close();
-                sr.Close();
+                using (WebResponse resp = req.GetResponse())
+                using (StreamReader sr = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
+                {
+                    strHTMLSource = sr.ReadToEnd();
+                }
             }
             catch (Exception)
             {
