@@ -353,7 +353,6 @@ namespace SearchWeb
                     string[] matchUrlParts = m.ToString().Split('"');
 
                     string textNameMatch = "";          //from alt
-                    string textNameMatch2 = "";          //from <a> ...</a>
                     string textURLMatch = "";
                     string textURLMatch2 = "";           //thumb url when search from google image
                     string textClassMatch = "";         //from class
