@@ -466,14 +466,13 @@ namespace SearchWeb
                         textWidth != "1" && textHeight != "1" &&
                         (textURLMatch.Contains(".jpg") || textURLMatch.Contains(".png") || textURLMatch.Contains(".gif") || textURLMatch.Contains(".bmp")))
                     {
-                        string largeurl = textURLMatch;
                         urlsAdded.Add(textURLMatch);
 
 
                         WebItem webItem = new WebItem(Provider, Guid.NewGuid().ToString(), displayName,
                             AssetType.web, 
                             textNameMatch, textURLMatch, textURLMatch,
-                            textURLMatch, largeurl,true);
+                            textURLMatch, textURLMatch,true);
 
                         Results.Add(new WebItemViewModel(Provider, webItem));
 
