@@ -354,7 +354,7 @@ namespace SearchWeb
 
                     string textNameMatch = "";          //from alt
                     string textURLMatch = "";
-                    string textURLMatch2 = "";           //thumb url when search from google image
+                    string textThumbURLMatch = "";           //thumb url when search from google image
                     string textClassMatch = "";         //from class
                     string textIDMatch = "";            //from id
                     string textWidth = "";                  //from width
@@ -408,18 +408,18 @@ namespace SearchWeb
                             {
                                 if (FileUtils.IsWebAddress(matchUrlParts[j + 1]))
                                 {
-                                    textURLMatch2 = matchUrlParts[j + 1];
+                                    textThumbURLMatch = matchUrlParts[j + 1];
                                 }
                                 else if (matchUrlParts[j+1].StartsWith("//"))
                                 {
-                                    textURLMatch2 = "http:" + matchUrlParts[j+1];
+                                    textThumbURLMatch = "http:" + matchUrlParts[j+1];
                                 }
                                 else
                                 {
                                     try
                                     {
                                         Uri url = new Uri(m_Url, matchUrlParts[j + 1]);
-                                        textURLMatch2 = url.ToString();
+                                        textThumbURLMatch = url.ToString();
                                     }
                                     catch (System.Exception)
                                     {
@@ -440,8 +440,8 @@ namespace SearchWeb
                     }
 
                     //url
-                    if (textURLMatch2 != "")
-                        textURLMatch = textURLMatch2;
+                    if (textThumbURLMatch != "")
+                        textURLMatch = textThumbURLMatch;
 
                     //name
                     if (textNameMatch == "")
